@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class SystemRoot : MonoBehaviour
+{
+    protected AudioSvc audioSvc;
+
+    public virtual void InitSys()
+    {
+        audioSvc = GetComponent<AudioSvc>();
+    }
+}
