@@ -61,6 +61,7 @@ public static class ServerStart
                 {
                     root.msgQueue.Enqueue(() =>
                     {
+                        Debug.Log("玩家" + id + "断开连接");
                         clients.Remove(id);
                         root.battleSys.AddOfflinePlayer(id);
                     });
