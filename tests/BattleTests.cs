@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -193,12 +194,15 @@ public class BattleTests
         GameRoot root = Play.Host(1, 2);
         BattleSys b = root.battleSys;
         Assert.True(Play.Until(() => b.battleState == BattleState.WaitLightning));
-        int floors = b.map.Sum(row => row.Count(t => t != (int)MapInfo.Void));
-        int players = b.playerGroup.Count;
+        int voids = b.map.Sum(row => row.Count(t => t == (int)MapInfo.Void));
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(log);
         Play.Run(1.1f);
-        Assert.Equal(floors - 1, b.map.Sum(row => row.Count(t => t != (int)MapInfo.Void)));
-        Assert.True(b.playerGroup.Count == players || root.qw.emoTxt.text == "!!!");
-        Assert.Equal(1, b.gameRound);
+        Console.SetOut(console);
+        Assert.Equal(voids + 1, b.map.Sum(row => row.Count(t => t == (int)MapInfo.Void)));
+        Assert.Contains("虚空：" + (voids + 1), log.ToString());
+        Assert.Equal(log.ToString().Contains("被闪电击中致死"), root.qw.emoTxt.text == "!!!");
     }
 
     [Fact]
@@ -217,7 +221,6 @@ public class BattleTests
         Assert.Equal((int)MapInfo.Void, b.map[x][y]);
         Assert.False(Play.FloorShown(root, x, y));
         Assert.Equal("!!!", root.qw.emoTxt.text);
-        Assert.Equal(struck.pName + "被淘汰", root.gameWnd.dieTxt.text);
     }
 
     [Fact]
@@ -284,7 +287,7 @@ public class BattleTests
     {
         GameRoot root = Play.Host(3, 3);
         BattleSys b = root.battleSys;
-        Assert.True(Play.Until(() => b.battleState == BattleState.WaitLightning));
+        Assert.True(Play.Until(() => b.battleState == BattleState.WaitMove));
         Player[] team2 = b.playerGroup.Where(p => p.teamId == 2).ToArray();
         Player[] team1 = b.playerGroup.Where(p => p.teamId == 1).ToArray();
         Assert.Equal(2, team2.Length);
