@@ -68,7 +68,7 @@ public class BattleSys : SystemRoot
         base.InitSys();
     }
 
-    public int gamemode = 1;
+    public int gamemode = (int)GameMode.free;
     public void StartGame()
     {
         mapSys = GameRoot.Instance.mapSys;
@@ -171,7 +171,7 @@ public class BattleSys : SystemRoot
         {
             for (int y = 0; y < mapSize; y++)
             {
-                map[x][y] = 1;
+                map[x][y] = (int)global::MapInfo.Map;
             }
         }
     }
