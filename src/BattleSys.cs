@@ -11,7 +11,7 @@ public class BattleSys : SystemRoot
     private List<int> offlineList = new List<int>();//离线的玩家
     private List<int> team1List = new List<int>();
     private List<int> team2List = new List<int>();
-    private int team3List = -1;
+    private int team3PlayerId = -1;
     private int[] teamColorArr = new int[3];
 
     public int mapSize;
@@ -85,7 +85,7 @@ public class BattleSys : SystemRoot
 
         team1List.Clear();
         team2List.Clear();
-        team3List = -1;
+        team3PlayerId = -1;
         teamColorArr = new int[3];
         IsTimer = false;
         playerIndex = 0;
@@ -129,7 +129,7 @@ public class BattleSys : SystemRoot
 
         team1List.Clear();
         team2List.Clear();
-        team3List = -1;
+        team3PlayerId = -1;
         teamColorArr = new int[3];
         IsTimer = false;
         playerIndex = 0;
@@ -403,7 +403,7 @@ public class BattleSys : SystemRoot
                 // and 2 destroys.
                 GameObject lastPlayer = Instantiate(tAddThrid, playerCloneRoot.transform);
                 playerGroup[playerGroup.Count - 1].tr = lastPlayer.transform;
-                team3List = playerGroup[playerGroup.Count - 1].id;
+                team3PlayerId = playerGroup[playerGroup.Count - 1].id;
                 playerGroup[playerGroup.Count - 1].teamId = 3;
                 playerGroup[playerGroup.Count - 1].atkCount = 2;
                 playerGroup[playerGroup.Count - 1].moveCount = 2;
