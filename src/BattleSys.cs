@@ -247,8 +247,7 @@ public class BattleSys : SystemRoot
 
     public void UpdatePlayers(string str)
     {
-        char[] spStr = new char[] { '^' };
-        string[] strs = str.Split(spStr);
+        string[] strs = str.Split('^');
         playerList.Clear();
         int idtem = 0;
         // Pairs of id^name^. The empty entry after the final '^' is excluded by Length - 1. A
@@ -279,12 +278,11 @@ public class BattleSys : SystemRoot
 
     public void C_UpdatePlayerOlder(string str)
     {
-        char[] spStr = new char[] { '^' };
         string[] strs;
 
         string showStr = "";
 
-        strs = str.Split(spStr);
+        strs = str.Split('^');
         playerGroup.Clear();
         int idTem = 0;
         int moveCTem = 1, atkCTem = 1;
@@ -425,11 +423,9 @@ public class BattleSys : SystemRoot
             numbers.RemoveAt(randomIndex);
         }
 
-        int[] randomNumbers = numbers.ToArray();
-
-        a = randomNumbers[0];
-        b = randomNumbers[1];
-        c = randomNumbers[2];
+        a = numbers[0];
+        b = numbers[1];
+        c = numbers[2];
 
     }
 
@@ -647,8 +643,8 @@ public class BattleSys : SystemRoot
         do
         {
             rIndex = Random.Range(0, ps.Count);
-            rx = int.Parse(ps[rIndex].x.ToString());
-            ry = int.Parse(ps[rIndex].y.ToString());
+            rx = (int)ps[rIndex].x;
+            ry = (int)ps[rIndex].y;
         } while (map[rx][ry] != (int)global::MapInfo.Map);
 
         PlayerMoveED(rx, ry);
@@ -675,8 +671,7 @@ public class BattleSys : SystemRoot
                     {
                         if (map[tx][ty] == (int)global::MapInfo.Map)
                         {
-                            Vector2 pTem = new Vector2(tx, ty);
-                            ps.Add(pTem);
+                            ps.Add(new Vector2(tx, ty));
                         }
                     }
                 }
@@ -897,8 +892,8 @@ public class BattleSys : SystemRoot
         do
         {
             int rIndex2 = Random.Range(0, ps.Count);
-            rx = int.Parse(ps[rIndex2].x.ToString());
-            ry = int.Parse(ps[rIndex2].y.ToString());
+            rx = (int)ps[rIndex2].x;
+            ry = (int)ps[rIndex2].y;
         } while (map[rx][ry] != (int)global::MapInfo.Map);
 
         PlayerDestroyED(rx, ry);
@@ -1150,8 +1145,8 @@ public class BattleSys : SystemRoot
         for (int i = 0; i < ps.Count; i++)
         {
             int x, y;
-            x = int.Parse(ps[i].x.ToString());
-            y = int.Parse(ps[i].y.ToString());
+            x = (int)ps[i].x;
+            y = (int)ps[i].y;
             mapSys.SetFloorState(x, y, (int)global::MapInfo.canChoise);
         }
     }
@@ -1163,8 +1158,8 @@ public class BattleSys : SystemRoot
         for (int i = 0; i < ps.Count; i++)
         {
             int x, y;
-            x = int.Parse(ps[i].x.ToString());
-            y = int.Parse(ps[i].y.ToString());
+            x = (int)ps[i].x;
+            y = (int)ps[i].y;
             mapSys.SetFloorState(x, y, (int)global::MapInfo.Map);
         }
     }
