@@ -47,8 +47,7 @@ public static class ServerStart
                     lock (loginLock)
                     {
                         id = ++lastId;
-                        int newId = id;
-                        root.msgQueue.Enqueue(() => Login(newId, name, writer));
+                        root.msgQueue.Enqueue(() => Login(id, name, writer));
                     }
                 }
                 else
